@@ -293,7 +293,7 @@ internal sealed class LauncherForm : Form
             // Capture is released so the system can take the drag. 0x00A1 with 2 is a non-client
             // left press on the caption, which lets the top 30-px strip move the window.
             ReleaseCapture();
-            SendMessage(Handle, 0x00A1, 2, IntPtr.Zero);
+            SendMessage(Handle, 0x00A1, (IntPtr)2, IntPtr.Zero);
         }
     }
 
