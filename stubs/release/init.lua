@@ -1,0 +1,1 @@
+dofile("modules/game_start/start.lua")

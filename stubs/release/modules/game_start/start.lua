@@ -1,0 +1,1 @@
+print("TorreRa client starting")
