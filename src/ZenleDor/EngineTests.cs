@@ -40,6 +40,12 @@ internal static class EngineTests
             await engine.Update(progress, CancellationToken.None);
             Assert(downloads == fake.Downloads, "unchanged files are not downloaded", report);
 
+            // A listed deletion that exists in the folder must be gone after the update.
+            File.WriteAllText(Path.Combine(root, "modules/old.lua"), "obsolete");
+            fake.Manifest.Delete.Add("modules/old.lua");
+            await engine.Update(progress, CancellationToken.None);
+            Assert(!File.Exists(Path.Combine(root, "modules/old.lua")), "manifest deletions are removed", report);
+
             var settingsDirectory = Path.Combine(root, "shared-settings");
             Directory.CreateDirectory(settingsDirectory);
             File.WriteAllText(Path.Combine(settingsDirectory, "clientoptions.json"), "personal");
@@ -49,6 +55,15 @@ internal static class EngineTests
                 File.ReadAllText(Path.Combine(settingsDirectory, "clientoptions.json.backup")) == "personal backup",
                 "directory preparation preserves player settings and backup", report);
 
+            // A plain file where the hotkey folder belongs is refused with its own message, in a
+            // separate folder so the installed one stays for the checks below.
+            var fileRoot = Path.Combine(root, "settings-file");
+            Directory.CreateDirectory(fileRoot);
+            File.WriteAllText(Path.Combine(fileRoot, "shared-settings"), "not a folder");
+            var refused = false;
+            try { ClientSettings.EnsureDirectory(fileRoot); } catch (IOException exception) { refused = exception.Message == "A pasta de hotkeys foi substituída por um arquivo."; }
+            Assert(refused, "a file named shared-settings is refused", report);
+
             // SafePath must throw InvalidDataException for each of these entries: parent
             // traversal, the hotkey settings folder, a device name and the listed file types.
             foreach (var path in new[] { "../escape", "shared-settings/clientoptions.json", "data/../init.lua", "data/saved.otmm", "CON", "modules/config.otml" })
@@ -57,6 +72,15 @@ internal static class EngineTests
                 try { engine.SafePath(path); } catch (InvalidDataException) { rejected = true; }
                 Assert(rejected, "reject " + path, report);
             }
+
+            // The base URL moves to another host than the manifest's. The update must throw
+            // before downloading and leave the installed "prior" content in place.
+            fake.Manifest.BaseUrl = "https://elsewhere.example/client-updates/releases/test/files/";
+            File.WriteAllText(Path.Combine(root, "modules/test.lua"), "prior");
+            refused = false;
+            try { await engine.Update(progress, CancellationToken.None); } catch (InvalidDataException) { refused = true; }
+            Assert(refused && File.ReadAllText(Path.Combine(root, "modules/test.lua")) == "prior", "base URL on another host is refused", report);
+            fake.Manifest.BaseUrl = "https://updates.example/client-updates/releases/test/files/";
 
             // The server now sends bytes that do not match the manifest hash. The update must
             // throw and leave the installed "prior" content in place.
