@@ -221,7 +221,7 @@ internal sealed class LauncherForm : Form
             verified = true;
             play.Text = "ABRIR JOGO";
         }
-        catch (OperationCanceledException) { status.Text = "Update cancelled."; }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { status.Text = "Update cancelled."; }
         catch (Exception exception)
         {
             status.Text = "Unable to check for updates.";
