@@ -154,9 +154,9 @@ internal sealed class SmoothProgressBar : Control
         var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
         using var outline = LauncherForm.RoundedOutline(new Rectangle(0, 0, Width - 1, Height - 1), 7);
         using var track = new SolidBrush(Color.FromArgb(0x14, 0x25, 0x38)); g.FillPath(track, outline);
-        // The fill is (Width-2)*Value/Maximum. For example, Width 302, Value 50 and Maximum 100
-        // give 150px. Max(1, …) stops a zero Maximum from dividing by zero.
-        int width = (int)Math.Round((Width - 2) * (double)Value / Math.Max(1, Maximum));
+        // The fill is (Width-2)*(Value-Minimum)/(Maximum-Minimum). For example, Width 302, Value 50,
+        // Minimum 0 and Maximum 100 give 150px. Max(1, …) stops an empty range from dividing by zero.
+        int width = (int)Math.Round((Width - 2) * (double)(Value - Minimum) / Math.Max(1, Maximum - Minimum));
         if (width > 0)
         {
             var saved = g.Save(); g.SetClip(outline);
