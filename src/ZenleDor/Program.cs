@@ -38,8 +38,6 @@ internal static class Program
                 }
                 using var paintedControl = new Bitmap(control.Width, control.Height);
                 control.DrawToBitmap(paintedControl, new Rectangle(Point.Empty, control.Size));
-                var controlOrigin = form.PointToScreen(control.Location);
-                var formOrigin = form.PointToScreen(Point.Empty);
                 // Maps the client area into window coordinates: half of the width difference is
                 // the side border, and the rest of the height difference is the caption. For
                 // example, a 816x639 window with an 800x600 client area gives (8, 31).
