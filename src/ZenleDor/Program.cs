@@ -54,15 +54,14 @@ internal static class Program
                     control.Left + paintOffset.X, control.Top + paintOffset.Y);
                 graphics.Restore(saved);
             }
-            using var graphics2 = Graphics.FromImage(bitmap);
             using var roundedWindow = new Region(new Rectangle(Point.Empty, form.Size));
             using var roundedOutline = LauncherForm.RoundedOutline(new Rectangle(Point.Empty, form.Size), 12);
             roundedWindow.Exclude(roundedOutline);
             // SourceCopy makes Transparent replace the pixels instead of blending with them, so
             // everything outside the radius-12 outline becomes see-through.
-            graphics2.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+            graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             using var transparent = new SolidBrush(Color.Transparent);
-            graphics2.FillRegion(transparent, roundedWindow);
+            graphics.FillRegion(transparent, roundedWindow);
             bitmap.Save(args[1]);
             return;
         }
