@@ -318,8 +318,8 @@ internal sealed class LauncherForm : Form
         var logoHeight = (int)(440F * logo.Height / logo.Width);
         graphics.DrawImage(logo, new Rectangle((ClientSize.Width - 440) / 2, imageBandBounds.Top + (imageBandBounds.Height - logoHeight) / 2, 440, logoHeight));
         using var frame = new Pen(Color.FromArgb(183, 139, 55));
-        graphics.DrawLine(frame, 0, 30, Width, 30);
-        graphics.DrawLine(frame, 0, 440, Width, 440);
+        graphics.DrawLine(frame, 0, imageBandBounds.Top, Width, imageBandBounds.Top);
+        graphics.DrawLine(frame, 0, imageBandBounds.Bottom, Width, imageBandBounds.Bottom);
         using var title = new Font("Georgia", 16F, FontStyle.Bold);
         using var gold = new SolidBrush(Color.FromArgb(255, 225, 151));
         using var centered = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
